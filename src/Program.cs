@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Hosting.WindowsServices;
 using Velmenia.WindowsAgent;
 
+#if WINDOWS
 internal static class ApplicationConfiguration
 {
     public static void Initialize()
@@ -10,6 +11,7 @@ internal static class ApplicationConfiguration
         System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
     }
 }
+#endif
 
 internal class Program
 {
@@ -17,11 +19,13 @@ internal class Program
     {
         try
         {
+#if WINDOWS
             if (args.Contains("--tray", StringComparer.OrdinalIgnoreCase))
             {
                 StandaloneTray.Run();
                 return;
             }
+#endif
 
             BootstrapLog.WriteLine("bootstrap: entering program");
             var builder = WebApplication.CreateBuilder(args);
@@ -49,10 +53,12 @@ internal class Program
             builder.Services.AddSingleton<PowerActionRunner>();
             builder.Services.AddHostedService<PowerEventMonitor>();
             builder.Services.AddHostedService<MetricsPollingService>();
+#if WINDOWS
             if (OperatingSystem.IsWindows() && !WindowsServiceHelpers.IsWindowsService())
             {
                 builder.Services.AddHostedService<TrayIconService>();
             }
+#endif
 
             var app = builder.Build();
             var authentication = app.Services.GetRequiredService<AgentAuthentication>();

@@ -1,0 +1,7 @@
+namespace Velmenia.WindowsAgent;
+
+public enum AgentState
+{
+    Online,
+    ShuttingDown
+}
