@@ -33,7 +33,7 @@ public sealed class StatusTests : IDisposable
         var client = factory.CreateClient();
 
         var first = await client.GetFromJsonAsync<AgentStatusSnapshot>("/status");
-        await Task.Delay(TimeSpan.FromSeconds(2.5));
+        await Task.Delay(TimeSpan.FromSeconds(3.5));
         var second = await client.GetFromJsonAsync<AgentStatusSnapshot>("/status");
 
         Assert.Equal(Environment.MachineName, first!.Host);
