@@ -40,7 +40,8 @@ internal class Program
             var urls = Environment.GetEnvironmentVariable("VELMENIA_URLS");
             if (string.IsNullOrWhiteSpace(urls))
             {
-                urls = "http://0.0.0.0:5080";
+                // Without a token the agent answers only this PC, unless VELMENIA_URLS says otherwise.
+                urls = new AgentAuthentication().IsEnabled ? "http://0.0.0.0:5080" : "http://127.0.0.1:5080";
             }
 
             builder.WebHost.UseUrls(urls);

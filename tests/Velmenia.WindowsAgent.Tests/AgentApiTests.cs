@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 // The tests share the token variable, the stores' files and the bridge's pipe.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -19,6 +21,7 @@ public class AgentApiTests
         var root = await client.GetFromJsonAsync<JsonElement>("/");
         Assert.Equal("Velmenia Windows Agent", root.GetProperty("name").GetString());
         Assert.False(root.GetProperty("authenticationEnabled").GetBoolean());
+        Assert.Equal("http://127.0.0.1:5080", factory.Services.GetRequiredService<IConfiguration>()["urls"]);
         Assert.Contains(root.GetProperty("endpoints").EnumerateArray(), endpoint => endpoint.GetString() == "/status");
 
         var health = await client.GetFromJsonAsync<JsonElement>("/healthz");
@@ -42,6 +45,7 @@ public class AgentApiTests
 
             var root = await client.GetFromJsonAsync<JsonElement>("/");
             Assert.True(root.GetProperty("authenticationEnabled").GetBoolean());
+            Assert.Equal("http://0.0.0.0:5080", factory.Services.GetRequiredService<IConfiguration>()["urls"]);
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/healthz")).StatusCode);
         }
         finally
