@@ -5,6 +5,8 @@ namespace Velmenia.WindowsAgent;
 public sealed class PowerActionRunner
 {
     private const int MaxDelaySeconds = 315360000;
+    // Task.Delay waits at most about 49 days at a time.
+    private const int MaxDelayStepSeconds = 4294967;
 
     private CancellationTokenSource? _scheduledCancellation;
     private readonly PowerActionEventStore _eventStore;
@@ -69,7 +71,11 @@ public sealed class PowerActionRunner
     {
         try
         {
-            await Task.Delay(TimeSpan.FromSeconds(delaySeconds), cancellationToken);
+            for (var remaining = delaySeconds; remaining > 0; remaining -= MaxDelayStepSeconds)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(Math.Min(remaining, MaxDelayStepSeconds)), cancellationToken);
+            }
+
             cancellationToken.ThrowIfCancellationRequested();
             _eventStore.MarkExecuting(persistedEvent);
             onExecuting?.Invoke();
