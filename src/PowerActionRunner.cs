@@ -44,10 +44,15 @@ public sealed class PowerActionRunner
         else
         {
             var cancellation = new CancellationTokenSource();
+            CancellationTokenSource? previous;
             lock (_gate)
             {
+                previous = _scheduledCancellation;
                 _scheduledCancellation = cancellation;
             }
+
+            previous?.Cancel();
+            previous?.Dispose();
 
             _ = RunScheduledAction(action, delaySeconds, batchPath, force, onExecuting, persistedEvent, cancellation.Token);
         }
