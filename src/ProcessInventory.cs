@@ -23,7 +23,7 @@ public sealed class ProcessInventory
     {
         try
         {
-            using var client = new NamedPipeClientStream(".", "Dalnelio.Velmenia.ProcessBridge", PipeDirection.InOut);
+            using var client = new NamedPipeClientStream(".", InteractiveProcessBridge.PipeName, PipeDirection.InOut);
             client.Connect(1200);
             using var reader = new StreamReader(client, leaveOpen: true);
             using var writer = new StreamWriter(client, leaveOpen: true) { AutoFlush = true };
