@@ -24,13 +24,13 @@ public sealed class PowerActionRunner
             throw new PlatformNotSupportedException("Power actions are only available on Windows.");
         }
 
-        var scheduledAt = DateTimeOffset.UtcNow;
+        var requestedUtc = DateTimeOffset.UtcNow;
         var actionName = action == PowerActionKind.Restart ? "restart" : "shutdown";
         var delaySeconds = Math.Clamp(request?.DelaySeconds ?? 0, 0, MaxDelaySeconds);
-        var executeAtUtc = scheduledAt.AddSeconds(delaySeconds);
+        var executeAtUtc = requestedUtc.AddSeconds(delaySeconds);
         var batchPath = NormalizeBatchPath(request?.BatchPath);
         var force = request?.Force ?? false;
-        var persistedEvent = _eventStore.Schedule(actionName, scheduledAt, executeAtUtc);
+        var persistedEvent = _eventStore.Schedule(actionName, requestedUtc, executeAtUtc);
 
         CancelScheduledTimer();
 
@@ -57,7 +57,7 @@ public sealed class PowerActionRunner
             _ = RunScheduledAction(action, delaySeconds, batchPath, force, onExecuting, persistedEvent, cancellation.Token);
         }
 
-        return new PowerActionResult(true, actionName, delaySeconds == 0 ? $"{actionName} requested" : $"{actionName} scheduled", scheduledAt, delaySeconds, executeAtUtc, batchPath, batchPath is not null, force);
+        return new PowerActionResult(true, actionName, delaySeconds == 0 ? $"{actionName} requested" : $"{actionName} scheduled", requestedUtc, delaySeconds, executeAtUtc, batchPath, batchPath is not null, force);
     }
 
     public void Cancel()
