@@ -72,7 +72,7 @@ public sealed class PowerActionRunner
         TryAbortWindowsShutdown();
     }
 
-    private async Task RunScheduledAction(PowerActionKind action, int delaySeconds, string? batchPath, bool force, Action? onExecuting, LastPowerActionSnapshot? persistedEvent, CancellationToken cancellationToken)
+    private async Task RunScheduledAction(PowerActionKind action, int delaySeconds, string? batchPath, bool force, Action? onExecuting, LastPowerActionSnapshot persistedEvent, CancellationToken cancellationToken)
     {
         try
         {
