@@ -120,8 +120,7 @@ internal class Program
             app.MapGet("/healthz", () => Results.Ok(new { ok = true }));
             app.MapGet("/status", (SystemMetricsSampler sampler) =>
             {
-                var snapshot = sampler.GetSnapshot();
-                return Results.Ok(snapshot);
+                return Results.Ok(sampler.GetSnapshot());
             });
             app.MapGet("/shares", (ShareInventory shares) =>
             {
