@@ -1,6 +1,3 @@
-using System.Runtime.InteropServices;
-using System.Diagnostics;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 
